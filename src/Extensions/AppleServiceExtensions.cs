@@ -2,8 +2,10 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Sellerix.Purchases.Common.Interfaces;
 using Sellerix.Purchases.Common.Models.Apple;
+using ICachedAuthorizationTokenProvider = Sellerix.Purchases.Common.Interfaces.ICachedAuthorizationTokenProvider;
 using Sellerix.Purchases.Common.Models.Configuration;
 using Sellerix.Purchases.Common.Services.Apple;
+using Sellerix.Redis.Configuration;
 using StackExchange.Redis;
 
 namespace Sellerix.Purchases.Common.Extensions;
@@ -43,6 +45,7 @@ public static class AppleServiceExtensions
         // Регистрируем Redis multiplexer через Lazy
         services.AddSingleton(_ => new Lazy<ConnectionMultiplexer>(
             () => ConnectionMultiplexer.Connect(redisConnectionString)));
+        services.AddSingleton(sp => new RedisLazy(sp.GetRequiredService<Lazy<ConnectionMultiplexer>>()));
 
         // Регистрируем обертку
         services.AddSingleton<ICachedAuthorizationTokenProvider, CachedAuthorizationTokenProvider>();

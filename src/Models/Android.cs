@@ -109,7 +109,7 @@ public class Android(
 
 			var androidPurchaseStatus = (AndroidPurchaseStatus)messagePayloadJsonVM.PurchaseState;
 			_logger.LogInformation($"[AndroidPurchase] Verify(): purchaseState = {androidPurchaseStatus}");
-			if (androidPurchaseStatus != AndroidPurchaseStatus.Completed)
+			if (androidPurchaseStatus != AndroidPurchaseStatus.Purchased)
 			{
 				_logger.LogInformation($"[AndroidPurchase] Verify(): purchaseState is not valid");
 				res.Add($"Purchase Android purchaseState check failed: purchaseState={messagePayloadJsonVM.PurchaseState}, purchaseState={androidPurchaseStatus}, description={androidPurchaseStatus}");

@@ -77,7 +77,7 @@ public class Aptoide(
 
 			// purchaseState
 			var purchaseState = (AptoidePurchaseStatus)obj3["purchaseState"].ToObject<int>();
-			if (purchaseState != AptoidePurchaseStatus.Completed)
+			if (purchaseState != AptoidePurchaseStatus.BILLING_RESPONSE_RESULT_OK)
 			{ 
 				res.Add($"Purchase Aptoide purchaseState check failed: purchaseState={obj3["purchaseState"]}, purchaseState={purchaseState}, description={purchaseState}");
 				return false;
@@ -85,7 +85,7 @@ public class Aptoide(
 
 			var signature = Convert.FromBase64String(obj2["signature"].ToString());
 
-			var data = obj3.ToString().Replace("\r\n", string.Empty).Replace(" ", string.Empty);
+			var data = obj3.ToString().Replace(Environment.NewLine, string.Empty).Replace(" ", string.Empty);
 
 			var enc = new System.Text.UTF8Encoding();
 

@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Sellerix.Purchases.Common.Interfaces;
 using Sellerix.Purchases.Common.Models.Apple;
+using ICachedAuthorizationTokenProvider = Sellerix.Purchases.Common.Interfaces.ICachedAuthorizationTokenProvider;
 using Sellerix.Purchases.Common.Models.Configuration;
 using Sellerix.Purchases.Common.Models.Errors;
 using System.Net;

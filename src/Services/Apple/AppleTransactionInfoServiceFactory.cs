@@ -11,6 +11,8 @@ public static class AppleTransactionInfoServiceFactory
 {
     public static AppleTransactionInfoService Create(AppleAuthSettings appleAuthSettings, ILogger? logger = null)
     {
+        logger ??= Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
+
         // Create HttpClient
         var httpClient = new HttpClient();
         httpClient.Timeout = TimeSpan.FromSeconds(30);

@@ -1,0 +1,6 @@
+namespace Sellerix.Purchases.Global.Common.Enums;
+
+public enum LanguageCodeType
+{
+	En
+}
