@@ -12,4 +12,5 @@ if ! redis-cli -h 127.0.0.1 -p 6379 ping >/dev/null 2>&1; then
   for _ in $(seq 50); do redis-cli -h 127.0.0.1 -p 6379 ping >/dev/null 2>&1 && break; sleep 0.1; done
 fi
 
-dotnet test Purchases.slnx
+dotnet build Purchases.slnx
+dotnet test Purchases.slnx --no-build
