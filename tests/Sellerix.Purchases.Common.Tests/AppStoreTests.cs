@@ -45,8 +45,8 @@ public class AppStoreTests
         return (service, tokens);
     }
 
-    private Task<TransactionInfo> Validate(string jws, string rootCert = null)
-        => new AppleJwtValidator(Options.Create(Settings(_apiKey, rootCert ?? _appStore.RootCertificate)), NullLogger.Instance)
+    private Task<TransactionInfo> Validate(string jws)
+        => new AppleJwtValidator(Options.Create(Settings(_apiKey, _appStore.RootCertificate)), NullLogger.Instance)
             .ValidateAndDecodeSignedTransactionInfo<TransactionInfo>(jws, CancellationToken.None);
 
     [Fact]
