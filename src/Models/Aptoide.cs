@@ -85,7 +85,7 @@ public class Aptoide(
 
 			var signature = Convert.FromBase64String(obj2["signature"].ToString());
 
-			var data = obj3.ToString().Replace(Environment.NewLine, string.Empty).Replace(" ", string.Empty);
+			var data = obj2["json"].ToString();
 
 			var enc = new System.Text.UTF8Encoding();
 

@@ -88,10 +88,12 @@ public class GooglePlayAndAptoideTests
         Assert.Equal(["Android is not active."], res);
     }
 
-    [Fact]
-    public void Aptoide_receipt_signed_with_the_configured_key_is_verified()
+    [Theory]
+    [InlineData("aptoide-token")]
+    [InlineData("aptoide token")]
+    public void Aptoide_receipt_signed_with_the_configured_key_is_verified(string token)
     {
-        Assert.True(Aptoide(Receipt(PurchaseJson("aptoide-token"))).PurchaseItem(out _, out var transactionId, out _));
+        Assert.True(Aptoide(Receipt(PurchaseJson(token))).PurchaseItem(out _, out var transactionId, out _));
         Assert.Equal("tx-1", transactionId);
     }
 

@@ -104,7 +104,7 @@ public class AppleTransactionInfoService : ITransactionInfoService
             request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
             // Send request
-            var response = await _httpClient.SendAsync(request, cancellationToken);
+            using var response = await _httpClient.SendAsync(request, cancellationToken);
 
             _logger.LogDebug("Apple API response: {StatusCode} for URL {Url}", response.StatusCode, url);
 
