@@ -91,17 +91,17 @@ public class AppleJwtValidator : IAppleJwtValidator
             _logger.LogError(ex, "JWS validation error: {Message}", ex.Message);
             // Any signature, chain or claim failure becomes a 400 with code 4002, so callers
             // cannot tell which check failed.
-            throw ServiceException.BadRequest(4002, "Invalid Apple JWS token");
+            throw ServiceException.BadRequest((int)ServiceErrors.InvalidAppleJwt, "Invalid Apple JWS token");
         }
         catch (JsonException ex)
         {
             _logger.LogError(ex, "JSON deserialization error: {Message}", ex.Message);
-            throw ServiceException.InternalServerError(5000, "Failed to parse transaction data");
+            throw ServiceException.InternalServerError((int)ServiceErrors.PurchaseServiceUnknown, "Failed to parse transaction data");
         }
         catch (Exception ex) when (ex is not ServiceException)
         {
             _logger.LogError(ex, "Error validating JWS: {Message}", ex.Message);
-            throw ServiceException.InternalServerError(5000, "Error processing transaction data");
+            throw ServiceException.InternalServerError((int)ServiceErrors.PurchaseServiceUnknown, "Error processing transaction data");
         }
     }
 
@@ -392,7 +392,7 @@ public class AppleJwtValidator : IAppleJwtValidator
         {
             _logger.LogWarning("Bundle ID mismatch in JWS: {BundleId}, expected: {ExpectedBundleId}",
                 bundleIdInPayload, expectedBundleId);
-            throw ServiceException.BadRequest(4002, "Bundle ID mismatch");
+            throw ServiceException.BadRequest((int)ServiceErrors.InvalidAppleJwt, "Bundle ID mismatch");
         }
 
         // Check for refund indicators in JWS claims
@@ -401,7 +401,7 @@ public class AppleJwtValidator : IAppleJwtValidator
         if (!string.IsNullOrEmpty(revocationDate))
         {
             _logger.LogWarning("Transaction was revoked on {RevocationDate}", revocationDate);
-            throw ServiceException.BadRequest(4002, "Transaction was refunded");
+            throw ServiceException.BadRequest((int)ServiceErrors.InvalidAppleJwt, "Transaction was refunded");
         }
 
         // Check environment

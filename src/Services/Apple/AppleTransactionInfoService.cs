@@ -66,7 +66,7 @@ public class AppleTransactionInfoService : ITransactionInfoService
         catch (Exception ex) when (ex is not ServiceException)
         {
             _logger.LogError(ex, "Error retrieving transaction info for ID {TransactionId}", transactionId);
-            throw ServiceException.InternalServerError(5000, $"Failed to retrieve transaction info: {ex.Message}");
+            throw ServiceException.InternalServerError((int)ServiceErrors.PurchaseServiceUnknown, $"Failed to retrieve transaction info: {ex.Message}");
         }
     }
 
@@ -81,7 +81,7 @@ public class AppleTransactionInfoService : ITransactionInfoService
             // Try sandbox first, then production
             return await GetTransactionInfoHttpAsync(_options.Value.SandboxTransactionInfoUrl, transactionId, cancellationToken);
         }
-        catch (AppleApiException ex) when (ex.ErrorCode == 4040010) // Transaction not found
+        catch (AppleApiException ex) when (ex.ErrorCode == (int)AppleErrorCodes.TransactionIdNotFound)
         {
             _logger.LogInformation("Transaction {TransactionId} not found in sandbox, trying production", transactionId);
             return await GetTransactionInfoHttpAsync(_options.Value.ProdTransactionInfoUrl, transactionId, cancellationToken);
@@ -113,7 +113,7 @@ public class AppleTransactionInfoService : ITransactionInfoService
             {
                 _logger.LogWarning("Unauthorized response from Apple API, refreshing token");
                 await _cachedTokenProvider.ResetCache();
-                throw ServiceException.InternalServerError(5001, "Unauthorized access to Apple API");
+                throw ServiceException.InternalServerError((int)ServiceErrors.RetryableError, "Unauthorized access to Apple API");
             }
 
             // Get response content
@@ -142,7 +142,7 @@ public class AppleTransactionInfoService : ITransactionInfoService
                 catch (JsonException)
                 {
                     // If we can't parse the error response, throw a general error
-                    throw ServiceException.InternalServerError(5000, $"Unexpected API error: HTTP {(int)response.StatusCode}");
+                    throw ServiceException.InternalServerError((int)ServiceErrors.PurchaseServiceUnknown, $"Unexpected API error: HTTP {(int)response.StatusCode}");
                 }
 
                 // When the body has no error code (0), control falls through to the generic HTTP
@@ -153,20 +153,20 @@ public class AppleTransactionInfoService : ITransactionInfoService
                     // them; codes 5001 and 5000 mark failures worth retrying and final ones.
                     switch (errorResponse!.ErrorCode)
                     {
-                        case 4040010: // Transaction not found
-                        case 4040011:
-                        case 4040012:
+                        case (int)AppleErrorCodes.TransactionIdNotFound:
+                        case (int)AppleErrorCodes.InvalidTransactionId:
+                        case (int)AppleErrorCodes.AppTransactionIdNotSupported:
                             throw new AppleApiException(errorResponse.ErrorCode, errorResponse.ErrorMessage ?? "Invalid transaction ID");
-                        case 4290000: // Rate limit exceeded
-                        case 5000000: // Internal server error
-                            throw ServiceException.InternalServerError(5001, errorResponse.ErrorMessage ?? "Temporarily unavailable");
+                        case (int)AppleErrorCodes.RateLimitExceeded:
+                        case (int)AppleErrorCodes.GeneralInternalRetryableError:
+                            throw ServiceException.InternalServerError((int)ServiceErrors.RetryableError, errorResponse.ErrorMessage ?? "Temporarily unavailable");
                         default:
-                            throw ServiceException.InternalServerError(5000, errorResponse.ErrorMessage ?? "Unknown error");
+                            throw ServiceException.InternalServerError((int)ServiceErrors.PurchaseServiceUnknown, errorResponse.ErrorMessage ?? "Unknown error");
                     }
                 }
 
                 // Fallback for unexpected error response
-                throw ServiceException.InternalServerError(5000, $"Unexpected API error: HTTP {(int)response.StatusCode}");
+                throw ServiceException.InternalServerError((int)ServiceErrors.PurchaseServiceUnknown, $"Unexpected API error: HTTP {(int)response.StatusCode}");
             }
         }
         catch (AppleApiException)
@@ -182,17 +182,17 @@ public class AppleTransactionInfoService : ITransactionInfoService
         catch (HttpRequestException ex)
         {
             _logger.LogError(ex, "HTTP request error retrieving transaction from Apple API");
-            throw ServiceException.InternalServerError(5000, $"Network error communicating with Apple API: {ex.Message}");
+            throw ServiceException.InternalServerError((int)ServiceErrors.PurchaseServiceUnknown, $"Network error communicating with Apple API: {ex.Message}");
         }
         catch (TaskCanceledException ex) when (ex.InnerException is TimeoutException)
         {
             _logger.LogError(ex, "Timeout error retrieving transaction from Apple API");
-            throw ServiceException.InternalServerError(5001, "Request to Apple API timed out");
+            throw ServiceException.InternalServerError((int)ServiceErrors.RetryableError, "Request to Apple API timed out");
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Unexpected error retrieving transaction from Apple API");
-            throw ServiceException.InternalServerError(5000, $"Failed to communicate with Apple API: {ex.Message}");
+            throw ServiceException.InternalServerError((int)ServiceErrors.PurchaseServiceUnknown, $"Failed to communicate with Apple API: {ex.Message}");
         }
     }
 }
