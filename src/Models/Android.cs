@@ -129,7 +129,7 @@ public class Android(
 			var resultPurchases = AndroidPublisher.Purchases.Products.Get(packageName, productId, purchaseToken).Execute();
 
 			bool result;
-			if (resultPurchases.PurchaseState == 0)
+			if (resultPurchases.PurchaseState == (int)AndroidPurchaseStatus.Purchased)
 			{
 				transactionId = resultPurchases.OrderId;
 				responseData = $"Purchase validated successfully. Order ID: {resultPurchases.OrderId}";
@@ -199,7 +199,7 @@ public class Android(
 
 			_logger.LogInformation($"[AndroidPurchase] AcknowledgeItem(): acknowledgementState = {resultPurchases.AcknowledgementState}");
 			_logger.LogInformation($"[AndroidPurchase] AcknowledgeItem(): consumptionState = {resultPurchases.ConsumptionState}");
-			if ((resultPurchases.AcknowledgementState.HasValue ? resultPurchases.AcknowledgementState.Value : 0) == 1)
+			if (resultPurchases.AcknowledgementState == (int)AndroidAcknowledgementStatus.Acknowledged)
 				return true;
 
 			_logger.LogInformation($"[AndroidPurchase] AcknowledgeItem(): acknowledgementState before acknowledge = {resultPurchases.AcknowledgementState}");
