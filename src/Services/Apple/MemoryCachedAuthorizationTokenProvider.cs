@@ -31,7 +31,7 @@ public class MemoryCachedAuthorizationTokenProvider : ICachedAuthorizationTokenP
         try
         {
             // Try to get cached token from memory
-            if (_memoryCache.TryGetValue("apple_ios_jwt_token", out string? cachedToken))
+            if (_memoryCache.TryGetValue(_cacheKey, out string? cachedToken))
             {
                 _logger.LogDebug("Using cached Apple authorization token from memory");
                 return cachedToken!;
@@ -50,7 +50,7 @@ public class MemoryCachedAuthorizationTokenProvider : ICachedAuthorizationTokenP
                 Priority = CacheItemPriority.High
             };
 
-            _memoryCache.Set("apple_ios_jwt_token", token, cacheOptions);
+            _memoryCache.Set(_cacheKey, token, cacheOptions);
             _logger.LogDebug("Cached Apple authorization token for {Minutes} minutes", _cacheExpiration.TotalMinutes);
 
             return token;
@@ -65,7 +65,7 @@ public class MemoryCachedAuthorizationTokenProvider : ICachedAuthorizationTokenP
     public Task ResetCache()
     {
         _logger.LogInformation("Resetting cached Apple authorization token");
-        _memoryCache.Remove("apple_ios_jwt_token");
+        _memoryCache.Remove(_cacheKey);
         return Task.CompletedTask;
     }
 }
