@@ -29,11 +29,7 @@ public class Aptoide(
 			if (_provider != null)
 				return _provider;
 
-			var provider = PEMKeyLoader.CryptoServiceProviderFromPublicKeyInfo(SettingsModel.PublicKey);
-
-			var publicKeyNew = provider.ToXmlString(false);
-
-			_provider = provider;
+			_provider = PEMKeyLoader.CryptoServiceProviderFromPublicKeyInfo(SettingsModel.PublicKey);
 			return _provider;
 		}
 	}
@@ -47,49 +43,47 @@ public class Aptoide(
 
 		try
 		{
-			var obj = JObject.Parse(message);
+			var receipt = JObject.Parse(message);
 
 			_logger.LogWarning("Start aptoide purchase, ");
 
-			transactionId = obj["TransactionID"].ToString();
+			transactionId = receipt["TransactionID"].ToString();
 			
-			var obj2 = JObject.Parse(obj["Payload"].ToString());
-			var obj3 = JObject.Parse(obj2["json"].ToString());
+			var payload = JObject.Parse(receipt["Payload"].ToString());
+			var purchase = JObject.Parse(payload["json"].ToString());
 
 			// packageName
-			var pPackageName = obj3["packageName"].ToString();
+			var pPackageName = purchase["packageName"].ToString();
 			var packageName = pPackageName.Replace("\"", "").Trim();
 			if (packageName != SettingsModel.BundleId)
 			{ 
-				res.Add($"Purchase Android packageName check failed: packageName={obj3["packageName"]}, parsedpackageName={packageName}, itemId={SettingsModel.BundleId}");
+				res.Add($"Purchase Android packageName check failed: packageName={purchase["packageName"]}, parsedpackageName={packageName}, itemId={SettingsModel.BundleId}");
 				return false;
 			}
 			_logger.LogWarning("Check packageName " + packageName);
 
 			// productId
-			var pProductId = obj3["productId"].ToString();
+			var pProductId = purchase["productId"].ToString();
 			var productId = pProductId.Replace("\"", "").Trim();
 			if (productId != itemId)
 			{ 
-				res.Add($"Purchase Aptoide product id check failed: productId={obj3["productId"]}, parsedProductId={productId}, itemId={itemId}");
+				res.Add($"Purchase Aptoide product id check failed: productId={purchase["productId"]}, parsedProductId={productId}, itemId={itemId}");
 				return false;
 			}
 
 			// purchaseState
-			var purchaseState = (AptoidePurchaseStatus)obj3["purchaseState"].ToObject<int>();
+			var purchaseState = (AptoidePurchaseStatus)purchase["purchaseState"].ToObject<int>();
 			if (purchaseState != AptoidePurchaseStatus.BILLING_RESPONSE_RESULT_OK)
 			{ 
-				res.Add($"Purchase Aptoide purchaseState check failed: purchaseState={obj3["purchaseState"]}, purchaseState={purchaseState}, description={purchaseState}");
+				res.Add($"Purchase Aptoide purchaseState check failed: purchaseState={purchase["purchaseState"]}, purchaseState={purchaseState}, description={purchaseState}");
 				return false;
 			}
 
-			var signature = Convert.FromBase64String(obj2["signature"].ToString());
+			var signature = Convert.FromBase64String(payload["signature"].ToString());
 
-			var data = obj2["json"].ToString();
+			var data = payload["json"].ToString();
 
-			var enc = new System.Text.UTF8Encoding();
-
-			byte[] dataBytes = enc.GetBytes(data);
+			byte[] dataBytes = Encoding.UTF8.GetBytes(data);
 
 			// Verify signature
 			var result = Provider.VerifyData(dataBytes, new SHA1Managed(), signature);
