@@ -49,12 +49,12 @@ public class CachedAuthorizationTokenProvider : ICachedAuthorizationTokenProvide
         try
         {
             // Try to get token from cache first
-            var keyStr = await _redis.Value.StringGetAsync(_cacheKey);
+            var cachedToken = await _redis.Value.StringGetAsync(_cacheKey);
             // A missing or expired key gives no value, which falls through to making a new token.
-            if (keyStr.HasValue)
+            if (cachedToken.HasValue)
             {
                 _logger.LogDebug("Using cached Apple authorization token");
-                return (string)keyStr;
+                return cachedToken;
             }
 
             // If not in cache, get a new token
