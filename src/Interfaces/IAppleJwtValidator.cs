@@ -3,8 +3,7 @@ using System.Threading.Tasks;
 
 namespace Sellerix.Purchases.Common.Interfaces;
 
-public interface
-    IAppleJwtValidator
+public interface IAppleJwtValidator
 {
     /// <summary>
     /// T is chosen by the caller and names the type the decoded token content is returned as.

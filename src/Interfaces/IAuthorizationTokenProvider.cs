@@ -3,8 +3,7 @@ using System.Threading.Tasks;
 
 namespace Sellerix.Purchases.Common.Interfaces;
 
-public interface
-    IAuthorizationTokenProvider
+public interface IAuthorizationTokenProvider
 {
     Task<string> GetTokenAsync(CancellationToken cancellationToken);
 }

@@ -4,8 +4,7 @@ using Sellerix.Purchases.Common.Models.Apple;
 
 namespace Sellerix.Purchases.Common.Interfaces;
 
-public interface
-    ITransactionInfoService
+public interface ITransactionInfoService
 {
     Task<TransactionInfo> GetTransactionInfoAsync(string transactionId, CancellationToken cancellationToken);
 }

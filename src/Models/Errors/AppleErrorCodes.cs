@@ -4,8 +4,7 @@ namespace Sellerix.Purchases.Common.Models.Errors;
 /// This is declared in the Common namespace although the file sits under Sellerix.Purchases, so
 /// references import the Common namespace.
 /// </summary>
-public enum
-    AppleErrorCodes
+public enum AppleErrorCodes
 {
     TransactionIdNotFound = 4040010,
     InvalidTransactionId = 4040011,

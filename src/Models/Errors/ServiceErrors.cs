@@ -3,8 +3,7 @@ namespace Sellerix.Purchases.Common.Models.Errors;
 /// <summary>
 /// Values are explicit, so adding or reordering members leaves existing codes unchanged.
 /// </summary>
-public enum
-    ServiceErrors
+public enum ServiceErrors
 {
     InvalidTransactionId = 4001,
     InvalidAppleJwt = 4002,
