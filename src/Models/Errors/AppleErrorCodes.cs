@@ -1,8 +1,7 @@
 namespace Sellerix.Purchases.Common.Models.Errors;
 
 /// <summary>
-/// This is declared in the Common namespace although the file sits under Sellerix.Purchases, so
-/// references import the Common namespace.
+/// Error codes that the App Store Server API answers with.
 /// </summary>
 public enum AppleErrorCodes
 {
