@@ -13,7 +13,7 @@ public class Android(
 	string resourcePackage,
 	float price,
 	string fullPrice,
-	Global.Common.Enums.LanguageCodeType language,
+	LanguageCodeType language,
 	AndroidSettingsModel androidSettingsModel,
 	ILogger logger)
 	: AbstractPurchase<AndroidSettingsModel>(data, resourcePackage, price, fullPrice, language, androidSettingsModel)

@@ -14,7 +14,7 @@ public class Aptoide(
 	string resourcePackage,
 	float price,
 	string fullPrice,
-	Global.Common.Enums.LanguageCodeType language,
+	LanguageCodeType language,
 	AptoideSettingModel aptoideSettingModel,
 	ILogger logger)
 	: AbstractPurchase<AptoideSettingModel>(data, resourcePackage, price, fullPrice, language, aptoideSettingModel)

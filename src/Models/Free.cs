@@ -1,4 +1,3 @@
-using Google.Apis.AndroidPublisher.v3;
 using System;
 using System.Collections.Generic;
 using Sellerix.Purchases.Global.Common.Enums;
@@ -10,7 +9,7 @@ public class Free(
 	string packageId,
 	float price,
 	string fullPrice,
-	Global.Common.Enums.LanguageCodeType language,
+	LanguageCodeType language,
 	FreeSettingModel freeSettingModel)
 	: AbstractPurchase<FreeSettingModel>(data, packageId, price, fullPrice, language, freeSettingModel)
 {
